@@ -3,10 +3,6 @@ using NATS.Client.Core;
 using Elladex.Nats;
 using Elladex.Nats.Exceptions;
 using Elladex.Nats.Models;
-using Elladex.Nats.Plugins.Checker;
-using Elladex.Nats.Plugins.ExpectedMessage;
-using Elladex.Nats.Plugins.Message;
-using Elladex.Nats.Plugins.Saga;
 
 namespace Elladex.Nats.Plugins
 {

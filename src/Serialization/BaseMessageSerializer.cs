@@ -109,6 +109,22 @@ internal sealed class BaseMessageSerializer<T> : BaseMessageSerializer, INatsSer
         stream.Write(_preparedChunks.End);
     }
 
+    /// <summary>
+    /// Reads the envelope as BaseMessage&lt;T&gt;; an error field is dropped.
+    /// </summary>
+    public BaseMessage<T> Deserialize(ref ReadOnlySequence<byte> buffer)
+    {
+        return Deserialize<BaseMessage<T>, T>(in buffer);
+    }
+
+    /// <summary>
+    /// Same as above, for a whole payload held in an array.
+    /// </summary>
+    public BaseMessage<T> Deserialize(byte[] bytes)
+    {
+        return Deserialize<BaseMessage<T>, T>(new ReadOnlySequence<byte>(bytes));
+    }
+
     BaseMessage<T> INatsDeserialize<BaseMessage<T>>.Deserialize(in ReadOnlySequence<byte> buffer)
     {
         return Deserialize<BaseMessage<T>, T>(in buffer);
