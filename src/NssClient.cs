@@ -89,6 +89,7 @@ internal sealed class NssClient(
         {
             var entry = await store.GetEntryAsync(key, serializer: GetValueSerializer<TEntry>(), cancellationToken: ct)
                 .ConfigureAwait(false);
+            entry.EnsureSuccess();
             return entry.Value!;
         }
         catch (Exception ex) when (ex is NatsKVKeyNotFoundException or NatsKVKeyDeletedException)
