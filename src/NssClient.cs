@@ -85,17 +85,7 @@ internal sealed class NssClient(
     public async ValueTask<TEntry> GetValueAsync<TEntry>(string bucket, string key, CancellationToken ct = default)
     {
         var store = await GetKeyValueStoreAsync(bucket, ct).ConfigureAwait(false);
-        try
-        {
-            var entry = await store.GetEntryAsync(key, serializer: GetValueSerializer<TEntry>(), cancellationToken: ct)
-                .ConfigureAwait(false);
-            entry.EnsureSuccess();
-            return entry.Value!;
-        }
-        catch (Exception ex) when (ex is NatsKVKeyNotFoundException or NatsKVKeyDeletedException)
-        {
-            return default!;
-        }
+        return await ReadValueAsync<TEntry>(store, key, ct).ConfigureAwait(false);
     }
 
     /// <inheritdoc />
@@ -105,7 +95,7 @@ internal sealed class NssClient(
         var store = await GetKeyValueStoreAsync(bucket, ct).ConfigureAwait(false);
         await foreach (var key in store.GetKeysAsync(cancellationToken: ct).ConfigureAwait(false))
         {
-            yield return await GetValueAsync<TEntry>(bucket, key, ct).ConfigureAwait(false);
+            yield return await ReadValueAsync<TEntry>(store, key, ct).ConfigureAwait(false);
         }
     }
 
@@ -136,7 +126,7 @@ internal sealed class NssClient(
             CreateMessage(request, saga, gzip),
             requestSerializer: serializerFactory.GetOrCreate<TRequest>(null!),
             replySerializer: serializerFactory.GetOrCreate<TReply>(null!),
-            replyOpts: new NatsSubOpts { Timeout = timeout },
+            replyOpts: timeout is null ? null : new NatsSubOpts { Timeout = timeout },
             cancellationToken: ct).ConfigureAwait(false);
 
         reply.EnsureSuccess();
@@ -257,6 +247,24 @@ internal sealed class NssClient(
         saga.Validate();
 
         return new BaseMessageSlim<TRequest>(messageType, saga, clock.Now, request, gzip);
+    }
+
+    /// <summary>
+    /// A missing or deleted key reads as default.
+    /// </summary>
+    private static async ValueTask<TEntry> ReadValueAsync<TEntry>(INatsKVStore store, string key, CancellationToken ct)
+    {
+        try
+        {
+            var entry = await store.GetEntryAsync(key, serializer: GetValueSerializer<TEntry>(), cancellationToken: ct)
+                .ConfigureAwait(false);
+            entry.EnsureSuccess();
+            return entry.Value!;
+        }
+        catch (Exception ex) when (ex is NatsKVKeyNotFoundException or NatsKVKeyDeletedException)
+        {
+            return default!;
+        }
     }
 
     /// <summary>

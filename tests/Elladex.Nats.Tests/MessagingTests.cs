@@ -54,18 +54,14 @@ public sealed class RegistrationTests(NatsServerFixture fixture)
     }
 
     [Theory]
-    [InlineData("Nats:Host", null, typeof(ArgumentNullException))]
+    [InlineData(null, null, typeof(ArgumentNullException))]
     [InlineData("Nats:UserName", " ", typeof(ArgumentNullException))]
     [InlineData("Nats:Port", "0", typeof(ArgumentException))]
-    public void Configuration_is_rejected(string key, string? value, Type expected)
+    public void Configuration_is_rejected(string? key, string? value, Type expected)
     {
-        var values = Section();
-        if (value is null)
-        {
-            // No key under the section at all: the section is missing.
-            values = new() { ["Other:Host"] = "localhost" };
-        }
-        else
+        // Without a key the "Nats" section is missing altogether.
+        var values = key is null ? new() { ["Other:Host"] = "localhost" } : Section();
+        if (key is not null)
         {
             values[key] = value;
         }
