@@ -6,7 +6,6 @@ using Elladex.Messaging;
 using Elladex.Nats.Exceptions;
 using Elladex.Nats.Models;
 using Elladex.Nats.Serialization;
-using Elladex.Nats.Utils;
 
 namespace Elladex.Nats.Tests;
 
