@@ -30,11 +30,12 @@ internal sealed class DefaultSerializer<T>(System.Text.Json.Serialization.Metada
     T INatsDeserialize<T>.Deserialize(in ReadOnlySequence<byte> buffer) => Deserialize(in buffer);
 
     /// <summary>
-    /// Static per closed T. The first call's jsonTypeInfo is kept and later arguments are ignored.
+    /// Static per closed T for the default options. A given jsonTypeInfo gets its own serializer.
     /// </summary>
     public static DefaultSerializer<T> _instance = null;
     public static DefaultSerializer<T> GetOrCreate(System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> jsonTypeInfo)
     {
+        if (jsonTypeInfo is not null) return new(jsonTypeInfo);
         _instance ??= new(jsonTypeInfo);
         return _instance;
     }

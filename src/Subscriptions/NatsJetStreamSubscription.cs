@@ -46,10 +46,6 @@ internal sealed class NatsJetStreamSubscription : SubscriptionBase, IJetStreamSu
         _consumerConfig = consumerConfig;
         _fetchOpts = fetchOpts;
         _serializerFactory = _sp.GetRequiredService<BaseMessageSerializerFactory>();
-
-        // Processing starts here, before any listener is added. A message fetched while its type
-        // has no handler is terminated, not left for redelivery.
-        Start();
     }
 
     /// <summary>
@@ -147,6 +143,10 @@ internal sealed class NatsJetStreamSubscription : SubscriptionBase, IJetStreamSu
             }
         });
 
+        // Processing starts with the first listener, so messages already in the stream are not
+        // terminated before it is added. A message whose type has no handler is terminated.
+        Start();
+
         return this;
     }
 
@@ -166,7 +166,7 @@ internal sealed class NatsJetStreamSubscription : SubscriptionBase, IJetStreamSu
             try
             {
                 // The consumer is created on the first pass and then reused. If creation throws,
-                // the next pass of the while loop tries again.
+                // the next pass of the while loop tries again after the pause below.
                 consumer ??= await js.CreateOrUpdateConsumerAsync(_stream, _consumerConfig, _cts.Token).ConfigureAwait(false);
 
                 // Each fetch yields one batch bounded by _fetchOpts. When it ends, the while loop
@@ -234,10 +234,12 @@ internal sealed class NatsJetStreamSubscription : SubscriptionBase, IJetStreamSu
             }
             catch (Exception ex)
             {
-                // A failure to create the consumer or to fetch is logged, and the loop starts
-                // again with the same consumer if it exists.
+                // A failure to create the consumer or to fetch is logged, and after a pause the
+                // loop creates the consumer again, in case it was deleted.
                 _logger.LogError(ExceptionEventIds.JetStreamCommonError, ex,
                     "Ошибка при обработке сообщения (NATS JetStream)");
+                consumer = null;
+                await Task.Delay(TimeSpan.FromSeconds(30), _cts.Token).ConfigureAwait(false);
             }
         }
     }

@@ -5,6 +5,7 @@ using NATS.Client.KeyValueStore;
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 using Microsoft.Extensions.DependencyInjection;
 using Elladex.Nats.Exceptions;
 using Elladex.Nats.Serialization;
@@ -54,7 +55,9 @@ internal sealed class NatsKeyValueSubscription : SubscriptionBase, IJetStreamKey
         bool? scoped = null)
         where TContent : class
     {
-        var result = AddWatcherImpl(key, handler, scoped: scoped);
+        // Locks the options as the serializer would, so their contract can be read.
+        options?.MakeReadOnly(populateMissingResolver: true);
+        var result = AddWatcherImpl(key, handler, (JsonTypeInfo<TContent>?)options?.GetTypeInfo(typeof(TContent)), scoped);
 
         _logger.LogInformation(
             "[{Bucket}] Cконфигурирован наблюдатель для Key-Value",
@@ -87,15 +90,16 @@ internal sealed class NatsKeyValueSubscription : SubscriptionBase, IJetStreamKey
                     sp = scope.ServiceProvider;
                 }
 
-                // String content skips JSON and passes the raw value decoded as text.
+                // String content skips JSON and passes the raw value decoded as text. A deleted or
+                // purged key has no value and reaches the handler as null.
                 if (typeof(TContent) == typeof(string))
                 {
-                    await handler(Encoding.Default.GetString(message.Value!) as TContent, sp, ct).ConfigureAwait(false);
+                    await handler(message.Value is null ? null : Encoding.Default.GetString(message.Value) as TContent, sp, ct).ConfigureAwait(false);
                     return;
                 }
 
                 // Every content type other than string is deserialized as JSON.
-                var result = DefaultSerializer<TContent>.GetOrCreate(requestJsonTypeInfo).Deserialize(message.Value);
+                var result = message.Value is null ? null : DefaultSerializer<TContent>.GetOrCreate(requestJsonTypeInfo).Deserialize(message.Value);
                 await handler(result, sp, ct).ConfigureAwait(false);
             }
             finally
@@ -150,7 +154,7 @@ internal sealed class NatsKeyValueSubscription : SubscriptionBase, IJetStreamKey
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 _logger.LogError(
                     ExceptionEventIds.KeyValueCommonError,

@@ -67,7 +67,9 @@ internal sealed class NatsObjectStoreSubscription : SubscriptionBase, IJetStream
         bool? scoped = null)
         where TContent : class
     {
-        var s = AddWatcherImpl(objectName, handler, null, scoped);
+        // Locks the options as the serializer would, so their contract can be read.
+        options?.MakeReadOnly(populateMissingResolver: true);
+        var s = AddWatcherImpl(objectName, handler, (JsonTypeInfo<TContent>?)options?.GetTypeInfo(typeof(TContent)), scoped);
         _logger.LogInformation("[{Bucket}] Cконфигурирован наблюдатель за данными для Object-Store", _bucket);
 
         return s;
@@ -282,7 +284,7 @@ internal sealed class NatsObjectStoreSubscription : SubscriptionBase, IJetStream
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!_cts.IsCancellationRequested)
             {
                 _logger.LogError(ExceptionEventIds.ObjectStoreCommonError, ex, "Ошибка в WatchObjectsAsync");
                 // If cancellation arrives during this wait, Task.Delay throws and the exception

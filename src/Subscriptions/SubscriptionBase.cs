@@ -37,7 +37,8 @@ internal abstract class SubscriptionBase(ILogger logger) : IDisposable
         }
         catch (AggregateException ex) when (ex.InnerExceptions.All(e => e is TaskCanceledException))
         {
-            _logger.LogError(ex, "При остановке подписки {SubscriptionType} произошла ошибка", GetType().Name);
+            // An ordinary stop: the loop ended by the cancellation above, so it is no error.
+            _logger.LogDebug("Подписка {SubscriptionType} остановлена", GetType().Name);
         }
         catch (Exception ex)
         {

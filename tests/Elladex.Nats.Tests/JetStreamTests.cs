@@ -1,3 +1,7 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using System.Threading.Channels;
 using NATS.Client.JetStream;
 using NATS.Client.JetStream.Models;
 using Elladex.Nats.Models;
@@ -109,5 +113,68 @@ public sealed class JetStreamTests(NatsServerFixture fixture) : NatsTestBase(fix
         await Client.PublishJetStreamAsync(_subject, new Fail("никто"));
 
         await UntilSettled(1);
+    }
+
+    [Fact]
+    public async Task Listener_added_later_gets_messages_already_in_the_stream()
+    {
+        await JetStream.CreateStreamAsync(new StreamConfig(_stream, [_subject]));
+        await Client.PublishJetStreamAsync(_subject, new Ping("ждёт"));
+        _consumer.FilterSubject = _subject;
+        var subscription = Subscriptions.SubscribeJs(_stream, _consumer, FetchOpts);
+
+        await Task.Delay(FetchOpts.Expires!.Value);
+        var received = Listen<Ping>(subscription);
+
+        Assert.Equal(new Ping("ждёт"), (await received.Task.WaitAsync(Wait)).Content);
+    }
+
+    [Fact]
+    public async Task Consumer_is_created_again_after_its_stream_returns()
+    {
+        var errors = new ErrorCounter();
+        Services.GetRequiredService<ILoggerFactory>().AddProvider(errors);
+        var texts = Channel.CreateUnbounded<string>();
+        (await Subscribe()).AddListener<Ping>(async (message, _, _) =>
+        {
+            await texts.Writer.WriteAsync(message.Content.Text);
+            return HandleResult.Ack;
+        });
+        await Client.PublishJetStreamAsync(_subject, new Ping("1"));
+        Assert.Equal("1", await texts.Reader.ReadAsync().AsTask().WaitAsync(Wait));
+
+        await JetStream.DeleteStreamAsync(_stream);
+        await Task.Delay(TimeSpan.FromSeconds(2));
+
+        // One failure, then a pause rather than a retry on every pass.
+        Assert.Equal(1, errors.Count);
+        await JetStream.CreateStreamAsync(new StreamConfig(_stream, [_subject]));
+        await Client.PublishJetStreamAsync(_subject, new Ping("2"));
+        Assert.Equal("2", await texts.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(40)));
+    }
+
+    /// <summary>
+    /// Counts the errors the JetStream subscription logs.
+    /// </summary>
+    private sealed class ErrorCounter : ILoggerProvider, ILogger
+    {
+        public int Count;
+
+        public ILogger CreateLogger(string categoryName) =>
+            categoryName == typeof(NatsJetStreamSubscription).FullName ? this : NullLogger.Instance;
+
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+
+        public bool IsEnabled(LogLevel logLevel) => true;
+
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception,
+            Func<TState, Exception?, string> formatter)
+        {
+            if (logLevel >= LogLevel.Error) Interlocked.Increment(ref Count);
+        }
+
+        public void Dispose()
+        {
+        }
     }
 }

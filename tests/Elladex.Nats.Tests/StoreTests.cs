@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text.Json;
 using NATS.Client.KeyValueStore;
 using NATS.Client.ObjectStore;
 using NATS.Client.ObjectStore.Models;
@@ -19,15 +20,19 @@ public sealed class KeyValueTests(NatsServerFixture fixture) : NatsTestBase(fixt
         await CreateBucket();
         var json = new TaskCompletionSource<Ping>();
         var text = new TaskCompletionSource<string>();
+        var own = new TaskCompletionSource<Ping>();
         var subscription = Subscriptions.SubscribeJsKv(_bucket, new NatsKVWatchOpts())
             .AddWatcher<Ping>("Ping", (value, _, _) => Task.FromResult(json.TrySetResult(value)))
-            .AddWatcher<string>("text", (value, _, _) => Task.FromResult(text.TrySetResult(value)));
+            .AddWatcher<string>("text", (value, _, _) => Task.FromResult(text.TrySetResult(value)))
+            .AddWatcher<Ping>("own", (value, _, _) => Task.FromResult(own.TrySetResult(value)), new JsonSerializerOptions());
 
         await Client.PublishKeyValueAsync(_bucket, "Ping", new Ping("значение"), default);
         await Client.PublishKeyValueAsync(_bucket, "text", "просто текст", default);
+        await Client.PublishKeyValueAsync(_bucket, "own", """{"Text":"свои настройки"}""", default);
 
         Assert.Equal(new Ping("значение"), await json.Task.WaitAsync(Wait));
         Assert.Equal("просто текст", await text.Task.WaitAsync(Wait));
+        Assert.Equal(new Ping("свои настройки"), await own.Task.WaitAsync(Wait));
         Assert.Throws<DuplicateWatcherException>(() =>
             subscription.AddWatcher<Ping>("ping", (_, _, _) => Task.CompletedTask));
     }
@@ -67,18 +72,22 @@ public sealed class ObjectStoreTests(NatsServerFixture fixture) : NatsTestBase(f
         var data = new TaskCompletionSource<Ping>();
         var meta = new TaskCompletionSource<ObjectMetadata>();
         var link = new TaskCompletionSource<NatsObjLink>();
+        var own = new TaskCompletionSource<Ping>();
         Subscriptions.SubscribeObjectStore(_bucket, new NatsObjWatchOpts())
             .AddWatcher<Ping>("report", (_, value, _, _) => Task.FromResult(data.TrySetResult(value)))
+            .AddWatcher<Ping>("own", (_, value, _, _) => Task.FromResult(own.TrySetResult(value)), new JsonSerializerOptions())
             .AddMetadataWatcher("report", (value, _, _) => Task.FromResult(meta.TrySetResult(value)))
             .AddLinkWatcher("alias", (_, value, _, _) => Task.FromResult(link.TrySetResult(value!)));
 
         await Client.PutObjectAsync(_bucket, "report", new Ping("отчёт"), default, new() { ["author"] = "tests" });
         await store.AddLinkAsync("alias", "report");
+        await Client.PutObjectAsync(_bucket, "own", """{"Text":"свои настройки"}""", default);
 
         Assert.Equal(new Ping("отчёт"), await data.Task.WaitAsync(Wait));
         Assert.Equal("tests", (await meta.Task.WaitAsync(Wait)).Metadata!["author"]);
         var target = await link.Task.WaitAsync(Wait);
         Assert.Equal((_bucket, "report"), (target.Bucket, target.Name));
+        Assert.Equal(new Ping("свои настройки"), await own.Task.WaitAsync(Wait));
     }
 
     [Fact]
