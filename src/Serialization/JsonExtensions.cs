@@ -21,6 +21,16 @@ internal static class JsonExtensions
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
         WriteIndented = false
     };
+
+    /// <summary>
+    /// The contract that the caller's options give T, or null when no options are given. The
+    /// options are locked as the serializer would lock them, so their contract can be read.
+    /// </summary>
+    public static System.Text.Json.Serialization.Metadata.JsonTypeInfo<T>? ToTypeInfo<T>(this JsonSerializerOptions? options)
+    {
+        options?.MakeReadOnly(populateMissingResolver: true);
+        return (System.Text.Json.Serialization.Metadata.JsonTypeInfo<T>?)options?.GetTypeInfo(typeof(T));
+    }
 }
 
 internal sealed class DefaultSerializer<T>(System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> jsonTypeInfo) : INatsSerialize<T>, INatsDeserialize<T>

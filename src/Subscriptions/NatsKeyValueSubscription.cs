@@ -5,7 +5,6 @@ using NATS.Client.KeyValueStore;
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization.Metadata;
 using Microsoft.Extensions.DependencyInjection;
 using Elladex.Nats.Exceptions;
 using Elladex.Nats.Serialization;
@@ -55,9 +54,7 @@ internal sealed class NatsKeyValueSubscription : SubscriptionBase, IJetStreamKey
         bool? scoped = null)
         where TContent : class
     {
-        // Locks the options as the serializer would, so their contract can be read.
-        options?.MakeReadOnly(populateMissingResolver: true);
-        var result = AddWatcherImpl(key, handler, (JsonTypeInfo<TContent>?)options?.GetTypeInfo(typeof(TContent)), scoped);
+        var result = AddWatcherImpl(key, handler, options.ToTypeInfo<TContent>(), scoped);
 
         _logger.LogInformation(
             "[{Bucket}] Cконфигурирован наблюдатель для Key-Value",

@@ -67,9 +67,7 @@ internal sealed class NatsObjectStoreSubscription : SubscriptionBase, IJetStream
         bool? scoped = null)
         where TContent : class
     {
-        // Locks the options as the serializer would, so their contract can be read.
-        options?.MakeReadOnly(populateMissingResolver: true);
-        var s = AddWatcherImpl(objectName, handler, (JsonTypeInfo<TContent>?)options?.GetTypeInfo(typeof(TContent)), scoped);
+        var s = AddWatcherImpl(objectName, handler, options.ToTypeInfo<TContent>(), scoped);
         _logger.LogInformation("[{Bucket}] Cконфигурирован наблюдатель за данными для Object-Store", _bucket);
 
         return s;
