@@ -1,9 +1,6 @@
 using System.Text.Json.Serialization.Metadata;
 using NATS.Client.ObjectStore.Models;
 using Elladex.Nats.Models;
-using CancellationToken = System.Threading.CancellationToken;
-using Task = System.Threading.Tasks.Task;
-using ValueTask = System.Threading.Tasks.ValueTask;
 
 namespace Elladex.Nats;
 

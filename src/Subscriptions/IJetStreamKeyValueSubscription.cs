@@ -1,6 +1,4 @@
 using System.Text.Json;
-using CancellationToken = System.Threading.CancellationToken;
-using Task = System.Threading.Tasks.Task;
 
 namespace Elladex.Nats.Subscriptions;
 

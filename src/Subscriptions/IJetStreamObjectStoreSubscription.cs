@@ -1,7 +1,5 @@
 using System.Text.Json;
 using NATS.Client.ObjectStore.Models;
-using CancellationToken = System.Threading.CancellationToken;
-using Task = System.Threading.Tasks.Task;
 
 namespace Elladex.Nats.Subscriptions;
 

@@ -1,6 +1,4 @@
 using Elladex.Nats.Models;
-using CancellationToken = System.Threading.CancellationToken;
-using Task = System.Threading.Tasks.Task;
 
 namespace Elladex.Nats.Subscriptions;
 
