@@ -94,10 +94,10 @@ public static class ServiceCollectionExtensions
 
 		// One instance backs both registrations, so the concrete type and the interface resolve
 		// the same connection.
-		var nat = new NatsConnection(opts);
+		var connection = new NatsConnection(opts);
 
-		services.AddSingleton(nat);
-		services.AddSingleton<INatsConnection>(nat);
+		services.AddSingleton(connection);
+		services.AddSingleton<INatsConnection>(connection);
 
 		return services;
 	}
@@ -151,10 +151,10 @@ public static class ServiceCollectionExtensions
 			SubPendingChannelFullMode = BoundedChannelFullMode.Wait,
 		};
 
-		var nat = new NatsConnection(opts);
+		var connection = new NatsConnection(opts);
 
-		services.AddSingleton(nat);
-		services.AddSingleton<INatsConnection>(nat);
+		services.AddSingleton(connection);
+		services.AddSingleton<INatsConnection>(connection);
 
 		// Plain AddSingleton, so calling this twice adds duplicate registrations.
 		services.AddSingleton<IClock, Clock>()

@@ -24,18 +24,18 @@ internal class BaseMessagePreparedChunks
     {
         if (this.VersionInfoString != null && this.VersionGzipInfoString != null) return;
 
-        var hostHash = HostNameHelper.GetNormalized();
+        var hostName = HostNameHelper.GetNormalized();
         if (this.VersionInfoString == null)
         {
             // Opens the info object and leaves created_at's value open. The serializer writes the
             // timestamp and then closes info with End.
-            this.VersionInfoString = $",\"info\":{{\"creator\":\"{serviceName}_{hostHash}\",\"created_at\":".ToUtf8Bytes();
+            this.VersionInfoString = $",\"info\":{{\"creator\":\"{serviceName}_{hostName}\",\"created_at\":".ToUtf8Bytes();
         }
 
         if (this.VersionGzipInfoString == null)
         {
             // Same as above, plus gzip:true so readers decode content as base64-encoded gzip.
-            this.VersionGzipInfoString = $",\"info\":{{\"creator\":\"{serviceName}_{hostHash}\",\"gzip\":true,\"created_at\":".ToUtf8Bytes();
+            this.VersionGzipInfoString = $",\"info\":{{\"creator\":\"{serviceName}_{hostName}\",\"gzip\":true,\"created_at\":".ToUtf8Bytes();
         }
     }
 }

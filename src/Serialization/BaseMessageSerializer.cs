@@ -185,13 +185,13 @@ internal sealed class BaseMessageSerializer<T> : BaseMessageSerializer, INatsSer
                                     break;
                                 }
 
-                                var contenData = _jsonTypeInfo is not null
+                                var contentData = _jsonTypeInfo is not null
                                     ? JsonSerializer.Deserialize<T>(ref jsonReader, _jsonTypeInfo)
                                     : JsonSerializer.Deserialize<T>(ref jsonReader);
-                                if (contenData == null)
+                                if (contentData == null)
                                     throw new BaseMessageDeserializationException(lastPropertyName);
 
-                                content = contenData;
+                                content = contentData;
                                 break;
                             }
                             case "saga":

@@ -16,7 +16,7 @@ internal sealed class ContentSerializationStream(Stream stream, bool shouldGzip)
     private bool _propertyNameWritten = false;
     static readonly byte[] BeforeContent = ",\"content\":".ToUtf8Bytes();
     static readonly byte[] BeforeCompressContent = ",\"content\":\"".ToUtf8Bytes();
-    CryptoStream _cryproStream;
+    CryptoStream _cryptoStream;
     System.IO.Compression.GZipStream _gzipStream;
 
     public override bool CanRead { get; } = false;
@@ -55,18 +55,18 @@ internal sealed class ContentSerializationStream(Stream stream, bool shouldGzip)
                 _propertyNameWritten = true;
             }
 
-            if (_cryproStream == null)
+            if (_cryptoStream == null)
             {
                 // leaveOpen keeps the envelope stream usable for the closing quote, error and
                 // brace.
-                _cryproStream = new(this._internalWriter, new ToBase64Transform(), CryptoStreamMode.Write, leaveOpen: true);
+                _cryptoStream = new(this._internalWriter, new ToBase64Transform(), CryptoStreamMode.Write, leaveOpen: true);
             }
 
             if (_gzipStream == null)
             {
                 // Data flows gzip, then base64, then the envelope. Base64 emits 4 chars per 3
                 // bytes, so 5 compressed bytes become 8 chars with padding.
-                _gzipStream = new(_cryproStream, System.IO.Compression.CompressionMode.Compress, leaveOpen: true);
+                _gzipStream = new(_cryptoStream, System.IO.Compression.CompressionMode.Compress, leaveOpen: true);
             }
 
             _gzipStream.Write(buffer, offset, count);
@@ -88,7 +88,7 @@ internal sealed class ContentSerializationStream(Stream stream, bool shouldGzip)
         // Gzip is disposed first so its trailer reaches base64. Base64 is disposed next to emit
         // its last padded block.
         _gzipStream?.Dispose();
-        _cryproStream?.Dispose();
+        _cryptoStream?.Dispose();
         base.Dispose();
     }
 }

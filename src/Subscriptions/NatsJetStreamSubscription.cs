@@ -34,14 +34,14 @@ internal sealed class NatsJetStreamSubscription : SubscriptionBase, IJetStreamSu
     /// <summary>
     /// Создать подписку для JS
     /// </summary>
-    /// <param name="topic"></param>
+    /// <param name="stream"></param>
     /// <param name="consumerConfig"></param>
     /// <param name="fetchOpts"></param>
     /// <param name="sp"></param>
-    public NatsJetStreamSubscription(string topic, ConsumerConfig consumerConfig, NatsJSFetchOpts fetchOpts, IServiceProvider sp) : base(
+    public NatsJetStreamSubscription(string stream, ConsumerConfig consumerConfig, NatsJSFetchOpts fetchOpts, IServiceProvider sp) : base(
         sp.GetRequiredService<ILogger<NatsJetStreamSubscription>>())
     {
-        _stream = topic;
+        _stream = stream;
         _sp = sp;
         _consumerConfig = consumerConfig;
         _fetchOpts = fetchOpts;

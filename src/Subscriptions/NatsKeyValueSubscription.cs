@@ -122,7 +122,7 @@ internal sealed class NatsKeyValueSubscription : SubscriptionBase, IJetStreamKey
             {
                 var store = await kv.GetStoreAsync(_bucket, ct).ConfigureAwait(false);
 
-                await foreach (var natsJsMsg in store.WatchAsync<byte[]>(opts: _options, cancellationToken: ct).ConfigureAwait(false))
+                await foreach (var entry in store.WatchAsync<byte[]>(opts: _options, cancellationToken: ct).ConfigureAwait(false))
                 {
                     if (ct.IsCancellationRequested)
                     {
@@ -131,13 +131,13 @@ internal sealed class NatsKeyValueSubscription : SubscriptionBase, IJetStreamKey
 
                     try
                     {
-                        natsJsMsg.EnsureSuccess();
-                        var key = natsJsMsg.Key;
+                        entry.EnsureSuccess();
+                        var key = entry.Key;
 
                         // Changes to keys with no registered handler are skipped without logging.
                         if (_handlers.TryGetValue(key, out var handler))
                         {
-                            await handler(natsJsMsg, _sp, ct).ConfigureAwait(false);
+                            await handler(entry, _sp, ct).ConfigureAwait(false);
                         }
                     }
                     catch (Exception ex)

@@ -67,10 +67,10 @@ internal sealed class NatsObjectStoreSubscription : SubscriptionBase, IJetStream
         bool? scoped = null)
         where TContent : class
     {
-        var s = AddWatcherImpl(objectName, handler, options.ToTypeInfo<TContent>(), scoped);
+        var result = AddWatcherImpl(objectName, handler, options.ToTypeInfo<TContent>(), scoped);
         _logger.LogInformation("[{Bucket}] Cконфигурирован наблюдатель за данными для Object-Store", _bucket);
 
-        return s;
+        return result;
     }
 
     /// <inheritdoc />
@@ -79,10 +79,10 @@ internal sealed class NatsObjectStoreSubscription : SubscriptionBase, IJetStream
        Func<ObjectMetadata, IServiceProvider, CancellationToken, Task> handler,
        bool? scoped = null)
     {
-        var s = AddMetadataWatcherImpl(objectName, handler, scoped);
+        var result = AddMetadataWatcherImpl(objectName, handler, scoped);
         _logger.LogInformation("[{Bucket}] Cконфигурирован наблюдатель за мета-данными для Object-Store", _bucket);
 
-        return s;
+        return result;
     }
 
     private IJetStreamObjectStoreSubscription AddMetadataWatcherImpl(
@@ -124,10 +124,10 @@ internal sealed class NatsObjectStoreSubscription : SubscriptionBase, IJetStream
         Func<ObjectMetadata, NatsObjLink, IServiceProvider, CancellationToken, Task> handler,
         bool? scoped = null)
     {
-        var s = AddLinkWatcherImpl(objectName, handler, scoped);
+        var result = AddLinkWatcherImpl(objectName, handler, scoped);
         _logger.LogInformation("[{Bucket}] Cконфигурирован наблюдатель за link-данными для Object-Store", _bucket);
 
-        return s;
+        return result;
     }
 
     private IJetStreamObjectStoreSubscription AddLinkWatcherImpl(

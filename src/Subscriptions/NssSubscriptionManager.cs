@@ -98,9 +98,9 @@ internal sealed class NssSubscriptionManager(
         {
             kvSubscription.Stop();
         }
-        else if (_objectStoreSubscriptions.TryRemove(subject, out var idsSubscription))
+        else if (_objectStoreSubscriptions.TryRemove(subject, out var objectStoreSubscription))
         {
-            idsSubscription.Stop();
+            objectStoreSubscription.Stop();
         }
         else
         {

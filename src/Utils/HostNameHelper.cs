@@ -25,11 +25,11 @@ public class HostNameHelper
 	{
 		if (_cachedNormalized == null)
 		{
-			var x = Get();
+			var hostName = Get();
 
-			var sb = new StringBuilder(x.Length);
+			var sb = new StringBuilder(hostName.Length);
 
-			foreach (var ch in x)
+			foreach (var ch in hostName)
 			{
 				if (InvalidChars.Contains(ch))
 				{
