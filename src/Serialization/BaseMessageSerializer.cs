@@ -25,7 +25,6 @@ internal class BaseMessageSerializer
         // Scans only top-level tokens and returns the first numeric "type" value, or 0 when there
         // is none. It stops early, so the rest of the payload is not validated.
         var jsonReader = new Utf8JsonReader(bytes);
-        var returnValue = 0;
         string lastPropertyName = null;
         while (jsonReader.Read())
         {
@@ -41,7 +40,7 @@ internal class BaseMessageSerializer
                 case JsonTokenType.Number:
                     if (jsonReader.CurrentDepth == 1)
                     {
-                        if (jsonReader.TokenType == JsonTokenType.Number && lastPropertyName == "type")
+                        if (lastPropertyName == "type")
                         {
                             return jsonReader.GetInt32();
                         }
@@ -51,7 +50,7 @@ internal class BaseMessageSerializer
             }
         }
 
-        return returnValue;
+        return 0;
     }
 }
 

@@ -112,7 +112,7 @@ internal sealed class NatsKeyValueSubscription : SubscriptionBase, IJetStreamKey
     protected override async Task DefaultMessageProcessorAsync()
     {
         var connection = _sp.GetRequiredService<INatsConnection>();
-        var js = new NatsJSContext(connection as NatsConnection);
+        var js = new NatsJSContext(connection);
         var kv = new NatsKVContext(js);
 
         var ct = _cts.Token;

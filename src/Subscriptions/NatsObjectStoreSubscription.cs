@@ -272,8 +272,6 @@ internal sealed class NatsObjectStoreSubscription : SubscriptionBase, IJetStream
                             }
 
                             await handler(meta, data!, _sp, _cts.Token).ConfigureAwait(false);
-
-                            data = null;
                         }
                     }
                     catch (Exception ex)

@@ -348,33 +348,31 @@ internal sealed class NatsSubjectSubscription : SubscriptionBase, INatsSubscript
                         break;
                     try
                     {
-                        var msg = natsMsg;
-
-                        msg.EnsureSuccess();
-                        ArgumentNullHelper.ThrowIfNull(msg.Data, nameof(natsMsg.Data));
+                        natsMsg.EnsureSuccess();
+                        ArgumentNullHelper.ThrowIfNull(natsMsg.Data, nameof(natsMsg.Data));
                         // The type is read from the raw bytes, so routing does not need the
                         // request type's deserializer.
-                        var messageType = BaseMessageSerializer.GetMessageType(msg.Data);
+                        var messageType = BaseMessageSerializer.GetMessageType(natsMsg.Data);
                         // Size is in bytes and the log shows whole kilobytes, e.g. 600_000 / 1024
                         // = 585.
-                        if (msg.Size > 500_000)
+                        if (natsMsg.Size > 500_000)
                         {
                             _logger.LogWarning("Получено большое сообщение [{MessageType}] Размер: {Size} кб.",
-                                messageType, msg.Size / 1024);
+                                messageType, natsMsg.Size / 1024);
                         }
 
                         if (!_handlers.TryGetValue(messageType, out var messageHandler))
                         {
                             // Only requests with a reply subject get the error. Published messages
                             // of an unknown type are dropped.
-                            if (!string.IsNullOrEmpty(msg.ReplyTo))
+                            if (!string.IsNullOrEmpty(natsMsg.ReplyTo))
                             {
                                 // The message is deserialized as object only to recover its saga
                                 // for the error reply.
                                 var errorSerializer =
                                     _serializerFactory.GetOrCreate(BaseMessageJsonContext.Default.Object);
-                                var baseMessage = errorSerializer.Deserialize(msg.Data);
-                                await msg.ReplyAsync<object>(
+                                var baseMessage = errorSerializer.Deserialize(natsMsg.Data);
+                                await natsMsg.ReplyAsync<object>(
                                     _clock,
                                     _serializerFactory,
                                     messageType,
@@ -391,7 +389,7 @@ internal sealed class NatsSubjectSubscription : SubscriptionBase, INatsSubscript
                         // Handlers are awaited one at a time, so a slow handler holds back every
                         // later message on this subject. The root provider is passed here, and the
                         // registered wrapper creates the per-message scope.
-                        await messageHandler(msg, new NatsMessageContext(msg.Subject), _sp, _cts.Token)
+                        await messageHandler(natsMsg, new NatsMessageContext(natsMsg.Subject), _sp, _cts.Token)
                             .ConfigureAwait(false);
                     }
                     catch (Exception ex)
