@@ -175,7 +175,7 @@ public static class ServiceCollectionExtensions
 	private static NatsSettingsOptions GetOptions(IConfiguration configuration)
 	{
 		// Get returns null when the section is absent.
-		var natsOptions = configuration.GetSection("Nats")
+		var natsOptions = configuration.GetSection(Consts.NatsSectionName)
 			.Get<NatsSettingsOptions>();
 		ArgumentNullHelper.ThrowIfNull(natsOptions);
 
