@@ -58,7 +58,7 @@ internal sealed class NssSubscriptionManager(
     /// Создает подписку на поток KeyValue(KV) в указанном потоке с заданной конфигурацией потребителя.
     /// Если подписка уже существует, возвращает существующую подписку.
     /// </summary>
-    /// <param name="bucket">Имя hash <see cref="NatsKVWatchOpts"/>, на который нужно подписаться.</param>
+    /// <param name="bucket">Имя бакета Key-Value, на который нужно подписаться.</param>
     /// <param name="options">Параметры подписки (например, настройки выборки сообщений).</param>
     /// <returns>Объект, представляющий подписку на JetStream.</returns>
     public IJetStreamKeyValueSubscription SubscribeJsKv(string bucket, NatsKVWatchOpts options) =>
